@@ -24,7 +24,7 @@ namespace TeenupSet
         public MainWindow()
         {
             InitializeComponent();
-            Title = "직업공통능력 시험 설정 v" + AppInfo.Version;
+            Title = AppInfo.Title + " v" + AppInfo.Version;
             ChipVersion.Text = "v" + AppInfo.Version;
             ChipPc.Text = Environment.MachineName;
             _myIps = AppInfo.LocalIPv4();

@@ -52,8 +52,8 @@ namespace TeenupSet
             Warn("※ 학생 PC에 이미 들어 있던 감독 PC IP · 좌석 번호는 새 값으로 바뀝니다.");
             Warn("※ 적용 파일 안의 글은 고치지 마세요. 값을 바꾸려면 이 프로그램에서 다시 만드세요.");
             Section("저작권");
-            Para("© 2026 torlenix. All rights reserved.");
-            Para("무료로 사용할 수 있습니다. 저작권자의 허락 없이 수정 · 재배포 · 판매할 수 없습니다.");
+            Para(AppInfo.CopyrightLine);
+            Para(AppInfo.CopyrightNote);
             Body.Children.Add(HomepageRow());
             Body.Children.Add(new Border { Height = 1, Background = (Brush)FindResource("Line"), Margin = new Thickness(0, 16, 0, 4) });
             LicenseBlock("글꼴: Pretendard (Copyright 2021 Kil Hyung-jin) — SIL Open Font License 1.1", "OFL.txt");
@@ -92,7 +92,7 @@ namespace TeenupSet
             var inner = new Grid();
             inner.Children.Add(new TextBlock
             {
-                Text = "홈페이지 torlenix.example", FontSize = 13, FontWeight = FontWeights.SemiBold,
+                Text = "홈페이지 " + AppInfo.Homepage, FontSize = 13, FontWeight = FontWeights.SemiBold,
                 Foreground = (Brush)FindResource("Ink"), VerticalAlignment = VerticalAlignment.Center
             });
             var viewbox = new Viewbox { Width = 20, Height = 20, HorizontalAlignment = HorizontalAlignment.Right };
