@@ -23,7 +23,6 @@ namespace TeenupSet
         /// <summary>Batch wrapper: relaunches itself elevated, then runs the script embedded after the marker.</summary>
         private static string[] BatchHead(bool test)
         {
-            string ep = "";
             var b = new List<string>
             {
                 "@echo off",
@@ -37,7 +36,7 @@ namespace TeenupSet
                 ")",
             };
             if (test) b.Add("echo [TeenupSet] test mode - running PowerShell...");
-            b.Add("powershell -NoProfile -ExecutionPolicy Bypass" + ep + " -Command \"$t=[IO.File]::ReadAllText($env:TEENUPSET_SELF,[Text.Encoding]::UTF8); $i=$t.IndexOf('#'+'#TEENUPSET-PS#'); iex $t.Substring($i)\"");
+            b.Add("powershell -NoProfile -ExecutionPolicy Bypass -Command \"$t=[IO.File]::ReadAllText($env:TEENUPSET_SELF,[Text.Encoding]::UTF8); $i=$t.IndexOf('#'+'#TEENUPSET-PS#'); iex $t.Substring($i)\"");
             b.Add("set \"TEENUPSET_RC=%errorlevel%\"");
             if (test)
             {

@@ -220,9 +220,9 @@ namespace TeenupSet
         }
 
         // simple Korean particles keyed to the version's last character
-        private static string Ga(string v) { char c = Last(v); return "013678".IndexOf(c) >= 0 ? "이" : "가"; }
-        private static string EuroRo(string v) { char c = Last(v); return "036".IndexOf(c) >= 0 ? "으로" : "로"; }
-        private static char Last(string v) { return (string.IsNullOrEmpty(v)) ? '0' : v[v.Length - 1]; }
+        private static string Ga(string v) { return "013678".IndexOf(Last(v)) >= 0 ? "이" : "가"; }
+        private static string EuroRo(string v) { return "036".IndexOf(Last(v)) >= 0 ? "으로" : "로"; }
+        private static char Last(string v) { return string.IsNullOrEmpty(v) ? '0' : v[v.Length - 1]; }
 
         private static void TryDelete(string path)
         {
